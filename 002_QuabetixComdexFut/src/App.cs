@@ -43,7 +43,7 @@ namespace Quabetix.Comdex.Fut
 
             // Set before Configure so the log4net configuration can read LogFileName when it
             // builds its appenders.
-            log4net.GlobalContext.Properties["LogFileName"] = PathHelper.GetLogFolder();
+            log4net.GlobalContext.Properties["LogFileName"] = PathHelper.GetLogsFolder();
             XmlConfigurator.Configure();
             Log = LogManager.GetLogger("Comdex.Fut");
             Version version = Assembly.GetEntryAssembly().GetName().Version;

@@ -408,7 +408,7 @@ namespace Quabetix.Comdex.Fut.Pages
 
             Dispatcher.BeginInvoke(DispatcherPriority.Normal, (Action)(() =>
             {
-                Navigator.NextStep(new ConnectPage(Navigator, showBackButton: false));
+                Navigator.NextStep(new ConnectPage(Navigator, allDevicesMustBeRemoved: false));
             }));
         }
 

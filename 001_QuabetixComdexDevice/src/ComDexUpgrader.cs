@@ -137,8 +137,16 @@ namespace Quabetix.Comdex.Device
         private void ProcessConfigRequest_Exited(object sender, EventArgs e)
         {
             // Dispose of existing process
+            int exitCode = currentProcess.ExitCode;
             currentProcess.Exited -= new EventHandler(ProcessConfigRequest_Exited);
             currentProcess.Close();
+
+            // A failed merge goes no further
+            if (exitCode != 0)
+            {
+                UpgradeFailed("pscli.exe exited with code " + exitCode);
+                return;
+            }
 
             // Initiate the process
             currentProcess = InitiateAndStartProcess(PROGRAM_DFU_WIZARD_PATH, FIRMWARE_FILE_PARAMS, true);
@@ -186,11 +194,15 @@ namespace Quabetix.Comdex.Device
             if (currentProcess != null)
             {
                 // Dispose of existing process
+                int exitCode = currentProcess.ExitCode;
                 currentProcess.Exited -= new EventHandler(ProcessUpgradeRequest_Exited);
                 currentProcess.Close();
 
-                // Complete upgrade
-                UpgradeCompleted();
+                // Complete upgrade, unless the wizard failed
+                if (exitCode != 0)
+                    UpgradeFailed("DFUWizard.exe exited with code " + exitCode);
+                else
+                    UpgradeCompleted();
             }
         }
 

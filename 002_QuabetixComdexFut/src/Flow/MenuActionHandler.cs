@@ -65,7 +65,7 @@ namespace Quabetix.Comdex.Fut.Flow
                         }
                         catch
                         {
-                            const string message = "A connection to the internet could be created. " +
+                            const string message = "A connection to the internet could not be created. " +
                                                    "Please check your connection, and try again.";
                             ConfirmationDialog dialog = new ConfirmationDialog("No updates available", message);
                             dialog.Show();

@@ -46,7 +46,7 @@ namespace Quabetix.Comdex.Tests
             Assert.Equal("0102", info.ToVersion);
             Assert.Contains("Read 3 keys from the device", upgrader.DeviceInfoLog);
             Assert.Contains(ConnectedDevice.Version, upgrader.DeviceInfoLog);
-            Assert.Contains(ConnectedDevice.Version, info.Statistics);
+            Assert.Equal(String.Join(Environment.NewLine, ConnectedDevice.Serialnumber, ConnectedDevice.ComdexName, ConnectedDevice.Version), info.Statistics);
 
             upgrader.GetDeviceInformation(result => info = result);
 

@@ -92,6 +92,15 @@ namespace Quabetix.Comdex.Fut.Flow
                         }
                         break;
 
+                    case MenuItemType.Driver:
+                        {
+                            const string message = "The COM-DEX USB driver can be downloaded from the link below";
+                            ConfirmationDialog dialog = new ConfirmationDialog("Driver registration", message);
+                            dialog.ActivateLink("Download", "https://downloads.example/drivers");
+                            dialog.Show();
+                        }
+                        break;
+
                     case MenuItemType.Exit:
                         navigator.Exit();
                         break;

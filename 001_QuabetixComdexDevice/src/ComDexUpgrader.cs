@@ -136,6 +136,10 @@ namespace Quabetix.Comdex.Device
 
         private void ProcessConfigRequest_Exited(object sender, EventArgs e)
         {
+            // Terminate sets currentProcess to null, and in that case the upgrade goes no further.
+            if (currentProcess == null)
+                return;
+
             // Dispose of existing process
             int exitCode = currentProcess.ExitCode;
             currentProcess.Exited -= new EventHandler(ProcessConfigRequest_Exited);
@@ -306,7 +310,7 @@ namespace Quabetix.Comdex.Device
 
         /// <summary>
         /// Kill throws if the process has already exited or never started. Any exception is
-        /// swallowed, and currentProcess may then stay set.
+        /// swallowed.
         /// </summary>
         public void Terminate()
         {
@@ -315,14 +319,15 @@ namespace Quabetix.Comdex.Device
             {
                 if (currentProcess != null)
                 {
+                    // Forget it first, so the Exited handler that the kill raises sees it terminated
+                    Process process = currentProcess;
+                    currentProcess = null;
+
                     // Kill the process
-                    currentProcess.Kill();
+                    process.Kill();
 
                     // Dispose of it
-                    currentProcess.Dispose();
-
-                    // Forget it
-                    currentProcess = null;
+                    process.Dispose();
                 }
             }
             catch { }

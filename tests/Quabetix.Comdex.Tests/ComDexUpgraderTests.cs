@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Threading;
+using System.Threading.Tasks;
 using Quabetix.Comdex.Device;
 using Quabetix.Comdex.Helpers;
 using Quabetix.Comdex.Query;
@@ -86,6 +87,34 @@ namespace Quabetix.Comdex.Tests
                 Assert.Equal(new[] { "failed" }, Upgrade(requester));
             }
             Assert.Equal(new[] { "DFUWizard.exe exited with code 1" }, requester.ProgramActivity);
+        }
+
+        [Fact]
+        public void Upgrade_TerminatedDuringTheMergeGoesNoFurther()
+        {
+            // A device that does not answer: python3 first runs the sitecustomize of PYTHONPATH.
+            string hung = Directory.CreateTempSubdirectory().FullName;
+            File.WriteAllText(Path.Combine(hung, "sitecustomize.py"), "import time\ntime.sleep(30)\n");
+            Environment.SetEnvironmentVariable("PYTHONPATH", hung);
+            var outcomes = new List<string>();
+            try
+            {
+                using (var upgrader = new ComDexUpgrader(new Requester()))
+                {
+                    var upgrade = Task.Run(() => upgrader.Upgrade(() => outcomes.Add("completed"), () => outcomes.Add("failed")));
+                    Thread.Sleep(500);
+
+                    upgrader.Terminate();
+
+                    Assert.True(upgrade.Wait(TimeSpan.FromSeconds(10)));
+                }
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("PYTHONPATH", null);
+                Directory.Delete(hung, true);
+            }
+            Assert.Empty(outcomes);
         }
 
         [Fact]

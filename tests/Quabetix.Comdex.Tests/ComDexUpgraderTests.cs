@@ -90,7 +90,7 @@ namespace Quabetix.Comdex.Tests
         }
 
         [Fact]
-        public void Upgrade_TerminatedDuringTheMergeGoesNoFurther()
+        public async Task Upgrade_TerminatedDuringTheMergeGoesNoFurther()
         {
             // A device that does not answer: python3 first runs the sitecustomize of PYTHONPATH.
             string hung = Directory.CreateTempSubdirectory().FullName;
@@ -102,11 +102,11 @@ namespace Quabetix.Comdex.Tests
                 using (var upgrader = new ComDexUpgrader(new Requester()))
                 {
                     var upgrade = Task.Run(() => upgrader.Upgrade(() => outcomes.Add("completed"), () => outcomes.Add("failed")));
-                    Thread.Sleep(500);
+                    await Task.Delay(500);
 
                     upgrader.Terminate();
 
-                    Assert.True(upgrade.Wait(TimeSpan.FromSeconds(10)));
+                    await upgrade.WaitAsync(TimeSpan.FromSeconds(10));
                 }
             }
             finally

@@ -150,12 +150,15 @@ namespace Quabetix.Comdex.Fut.Pages
                             // The flag is cleared and the disconnect timer disposed before the
                             // connect scan starts, so the two scans never poll at the same time.
                             // Disposing the timer from inside its own callback still lets the
-                            // current callback finish.
+                            // current callback finish. Only the callback that stops the scan starts
+                            // the connect scan, and none does once the page has disposed the timer.
                             this.disconnectAllDevices = false;
 
-                            StopDeviceDisconnectScan();
-                            SetConnectDeviceState();
-                            StartDeviceConnectScan();
+                            if (StopDeviceDisconnectScan())
+                            {
+                                SetConnectDeviceState();
+                                StartDeviceConnectScan();
+                            }
                         }
                     }
                     catch (Exception ex)
@@ -253,13 +256,15 @@ namespace Quabetix.Comdex.Fut.Pages
             }));
         }
 
-        void StopDeviceDisconnectScan()
+        bool StopDeviceDisconnectScan()
         {
-            if (this.disconnectCheckInterval != null)
+            // Taken atomically, so of overlapping callbacks only one stops the scan
+            Timer disconnectScan = Interlocked.Exchange(ref this.disconnectCheckInterval, null);
+            if (disconnectScan != null)
             {
-                this.disconnectCheckInterval.Dispose();
-                this.disconnectCheckInterval = null;
+                disconnectScan.Dispose();
             }
+            return disconnectScan != null;
         }
 
         void ConnectPage_Unloaded(object sender, RoutedEventArgs e)

@@ -154,6 +154,13 @@ namespace Quabetix.Comdex.Fut.Pages
 
         private void btnUpgrade_Click(object sender, RoutedEventArgs e)
         {
+            // Reading the device information failed, so there is no device to upgrade
+            if (currentDevice == null)
+            {
+                MessageBox.Show("No COM-DEX is available to upgrade. Reconnect the COM-DEX and try again.");
+                return;
+            }
+
             // A retry should work
             if (isRetry)
             {

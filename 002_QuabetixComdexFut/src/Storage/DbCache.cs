@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Data.SQLite;
+using System.Globalization;
 using System.Linq;
 using System.Net.Http;
 using System.Threading;
@@ -69,11 +70,11 @@ namespace Quabetix.Comdex.Fut.Storage
                     command.Parameters.AddWithValue("@serial", ToText(info.Serialnumber));
                     command.Parameters.AddWithValue("@previous", ToText(info.FromVersion));
                     command.Parameters.AddWithValue("@new", ToText(info.ToVersion));
-                    // Dates are stored as text in a fixed format with milliseconds, for example
-                    // 2020-01-02 13:04:05.006, and are uploaded to the service as this same
-                    // string.
-                    command.Parameters.AddWithValue("@added", info.StartUpgrade.ToString(DateTimeFormat));
-                    command.Parameters.AddWithValue("@ended", info.EndUpgrade.ToString(DateTimeFormat));
+                    // Dates are stored as text in a fixed format with milliseconds, whatever the
+                    // culture, for example 2020-01-02 13:04:05.006, and are uploaded to the service
+                    // as this same string.
+                    command.Parameters.AddWithValue("@added", info.StartUpgrade.ToString(DateTimeFormat, CultureInfo.InvariantCulture));
+                    command.Parameters.AddWithValue("@ended", info.EndUpgrade.ToString(DateTimeFormat, CultureInfo.InvariantCulture));
                     command.ExecuteNonQuery();
                     // The parameters are cleared so the second insert does not carry the upgrade
                     // parameters over; @added and @ended are bound again with the same values.
@@ -83,8 +84,8 @@ namespace Quabetix.Comdex.Fut.Storage
                     // the upgrade row alone.
                     command.CommandText = "INSERT INTO [device_statistics] (data,added_date,ended_date) Values (@data,@added,@ended)";
                     command.Parameters.AddWithValue("@data", ToText(info.Statistics));
-                    command.Parameters.AddWithValue("@added", info.StartUpgrade.ToString(DateTimeFormat));
-                    command.Parameters.AddWithValue("@ended", info.EndUpgrade.ToString(DateTimeFormat));
+                    command.Parameters.AddWithValue("@added", info.StartUpgrade.ToString(DateTimeFormat, CultureInfo.InvariantCulture));
+                    command.Parameters.AddWithValue("@ended", info.EndUpgrade.ToString(DateTimeFormat, CultureInfo.InvariantCulture));
                     command.ExecuteNonQuery();
                     conn.Close();
                 }

@@ -26,7 +26,8 @@ namespace Quabetix.Windows.Connectivity.USB
             // the one kept.
             AquireDevices("Select * From Win32_USBHub", devices);
 
-            AquireDevices("Select * From Win32_PnPEntity", devices);
+            // Plug-and-play entities are limited to those on the USB bus.
+            AquireDevices("Select * From Win32_PnPEntity Where DeviceID Like 'USB%'", devices);
             
             return devices;
         }
@@ -50,6 +51,9 @@ namespace Quabetix.Windows.Connectivity.USB
                         // the empty key, so only one of them is kept.
                         if (!devices.ContainsKey(d.DeviceID)) 
                             devices.Add(d.DeviceID, d);
+
+                        // Its values are copied, so its handles are released at once
+                        device.Dispose();
                     }
                 }
             }

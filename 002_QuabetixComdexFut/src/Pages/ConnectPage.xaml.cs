@@ -279,17 +279,14 @@ namespace Quabetix.Comdex.Fut.Pages
             if (disposing)
             {
                 // Each timer is nulled after disposal, so calling Dispose more than once, or after
-                // StopDeviceDisconnectScan, is harmless.
+                // StopDeviceDisconnectScan, is harmless. The disconnect scan is stopped first, so a
+                // callback that has not yet stopped it starts no connect scan.
+                StopDeviceDisconnectScan();
+
                 if (this.connectionCheckInterval != null)
                 {
                     this.connectionCheckInterval.Dispose();
                     this.connectionCheckInterval = null;
-                }
-
-                if (this.disconnectCheckInterval != null)
-                {
-                    this.disconnectCheckInterval.Dispose();
-                    this.disconnectCheckInterval = null;
                 }
             }
 

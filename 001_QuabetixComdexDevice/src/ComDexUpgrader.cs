@@ -123,9 +123,9 @@ namespace Quabetix.Comdex.Device
             this.failed = failed;
 
             // Initiate and start the process
-            currentProcess = InitiateAndStartProcess(PROGRAM_PSCLI_PATH, FIRMWARE_CONFIG_PARAMS, true);
+            currentProcess = InitiateProcess(PROGRAM_PSCLI_PATH, FIRMWARE_CONFIG_PARAMS, true);
             // Exited is subscribed before Start so an early exit is not missed. It relies on
-            // EnableRaisingEvents, which InitiateAndStartProcess sets.
+            // EnableRaisingEvents, which InitiateProcess sets.
             currentProcess.Exited += new EventHandler(ProcessConfigRequest_Exited);
             currentProcess.Start();
             // Asynchronous reads can only begin after Start.
@@ -153,7 +153,7 @@ namespace Quabetix.Comdex.Device
             }
 
             // Initiate the process
-            currentProcess = InitiateAndStartProcess(PROGRAM_DFU_WIZARD_PATH, FIRMWARE_FILE_PARAMS, true);
+            currentProcess = InitiateProcess(PROGRAM_DFU_WIZARD_PATH, FIRMWARE_FILE_PARAMS, true);
             currentProcess.Exited += new EventHandler(ProcessUpgradeRequest_Exited);
 
             // Start the process 
@@ -260,7 +260,7 @@ namespace Quabetix.Comdex.Device
         /// Returns a process that has not been started. Callers hook Exited and then call Start
         /// themselves.
         /// </summary>
-        private Process InitiateAndStartProcess(string program, string arguments, bool hookListeners = true)
+        private Process InitiateProcess(string program, string arguments, bool hookListeners = true)
         {
             // Create start information
             ProcessStartInfo startInformation = new ProcessStartInfo(program, arguments);
